@@ -256,6 +256,27 @@ public partial class AiReplyPanel : UserControl
         }
     }
 
+    /// <summary>
+    /// The chosen style is what BuildRequest reads; it is saved so the next start restores it.
+    /// </summary>
+    private void Style_Changed(object sender, SelectionChangedEventArgs e)
+    {
+        if (_initializing || ReplyStyle.SelectedItem is not ComboBoxItem { Content: string style })
+        {
+            return;
+        }
+        _settings = _settings with { Style = style };
+        Invalidate();
+        try
+        {
+            _settings.Save();
+        }
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
+        {
+            AiStatus.Text = "沟通偏好未能保存，本次仍然生效。";
+        }
+    }
+
     private void Settings_Click(object sender, RoutedEventArgs e)
     {
         Pause();

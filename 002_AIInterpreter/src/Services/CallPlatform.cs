@@ -2,6 +2,7 @@
  * Defines the supported call apps. Each has an id, a display name, the process names that identify
  * it, and setup help text. Audio monitoring matches running processes against these names.
  */
+using System.IO;
 using AIInterpreter.Models;
 
 namespace AIInterpreter.Services;

@@ -1,0 +1,1 @@
+"""Stand-in for argostranslate, which is not served here: see translate.py."""
