@@ -61,6 +61,9 @@ class Program
                     {
                         tts?.Dispose();
                         tts = null;
+                        // Cleared with the model, so a failed load is retried by the next request
+                        // in any language.
+                        loadedLanguage = null;
                         var config = new OfflineTtsConfig();
                         // Uses half the processor count, held between 2 and 4. For example, 12
                         // cores give 6, clamped to 4, and 2 cores give 1, raised to 2.

@@ -57,8 +57,11 @@ public partial class FloatingSubtitleWindow : Window
 
     public void SetRunning(bool running)
     {
-        _hasFault = false;
-        ErrorBanner.Visibility = Visibility.Collapsed;
+        if (running)
+        {
+            _hasFault = false;
+            ErrorBanner.Visibility = Visibility.Collapsed;
+        }
         OverlayStatusText.Text = running ? "监听中 · 双方双语逐句对照" : "等待开始";
         OverlayStatusText.Foreground = new SolidColorBrush(running
             ? Color.FromRgb(0x08, 0x7A, 0x52) : Color.FromRgb(0x64, 0x70, 0x87));

@@ -1112,6 +1112,10 @@ public partial class MainWindow : Window
             // The engine is started before any capture, so the first audio buffers already have a
             // running engine to go to.
             await _offlineEngine.StartAsync(default);
+            // A close during the load has already stopped or will stop the engine; no capture
+            // is opened after it.
+            if (_closing)
+                return;
             if (IsDuplex)
             {
                 _callMicPlayback = new AudioPlaybackPipe(callOutput!.Device);

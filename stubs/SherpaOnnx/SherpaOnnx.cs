@@ -2,8 +2,8 @@
  * Stand-in for the sherpa-onnx offline text-to-speech API, which is not served here. It keeps only
  * the members the voice worker calls and hands the speech to Debian's espeak-ng: the voice comes
  * from the config (Kokoro "en-us" or "en", a VITS model named ru_RU-… or es_ES-…), the rate is
- * scaled by the speed, and espeak-ng's 16-bit WAV is read back as float samples. No model file is
- * loaded; the speaker counts are those of the real models.
+ * scaled by the speed, and espeak-ng's 16-bit WAV is read back as float samples. The model file
+ * must exist, as for a real load, but is not read; the speaker counts are those of the real models.
  */
 using System.Diagnostics;
 using System.Runtime.InteropServices;
@@ -71,6 +71,8 @@ public sealed class OfflineTts : IDisposable
 
     public OfflineTts(OfflineTtsConfig config)
     {
+        var model = config.Model.Kokoro.Model.Length > 0 ? config.Model.Kokoro.Model : config.Model.Vits.Model;
+        if (!File.Exists(model)) throw new FileNotFoundException("Model file not found", model);
         if (config.Model.Kokoro.Model.Length > 0)
         {
             // The Kokoro multi-lang v1.0 model holds 53 speakers.

@@ -1,8 +1,8 @@
 /*
  * Points the app's offline runtime at this machine for the tests that start it: a private data
  * folder through XDG_DATA_HOME, the runtime's python.exe as a link to this machine's python3, the
- * ready file, the speech model folder, and PYTHONPATH at the stand-ins in stubs/python. Tests that
- * start the runtime share one collection, so they run one at a time.
+ * ready file, the speech model folder, empty voice model files, and PYTHONPATH at the stand-ins in
+ * stubs/python. Tests that start the runtime share one collection, so they run one at a time.
  */
 using System.Diagnostics;
 using AIInterpreter.Services;
@@ -33,7 +33,25 @@ public sealed class OfflineRuntime
         File.CreateSymbolicLink(Path.Combine(app, "offline-runtime", "Scripts", "python.exe"), python.StandardOutput.ReadToEnd().Trim());
         if (ready) File.WriteAllText(Path.Combine(app, "offline-ready.txt"), "ready");
         if (model) Directory.CreateDirectory(Path.Combine(app, "whisper"));
+        PlaceVoices(Path.Combine(app, "voices"), English, Russian, Spanish);
         return root;
+    }
+
+    public const string English = "kokoro-int8-multi-lang-v1_0/model.int8.onnx";
+    public const string Russian = "vits-piper-ru_RU-dmitri-medium/ru_RU-dmitri-medium.onnx";
+    public const string Spanish = "vits-piper-es_ES-davefx-medium/es_ES-davefx-medium.onnx";
+
+    /// <summary>
+    /// Puts an empty file where the voice worker loads each given model from.
+    /// </summary>
+    public static string PlaceVoices(string folder, params string[] models)
+    {
+        foreach (var model in models)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(folder, model))!);
+            File.WriteAllBytes(Path.Combine(folder, model), []);
+        }
+        return folder;
     }
 }
 

@@ -9,14 +9,19 @@ namespace AIInterpreter.Tests;
 
 public class VoiceWorkerTests
 {
+    private static Process Start(params string[] models)
+    {
+        var folder = OfflineRuntime.PlaceVoices(Directory.CreateTempSubdirectory().FullName, models);
+        return Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "voice-tts"), folder)
+        {
+            RedirectStandardInput = true, RedirectStandardOutput = true
+        })!;
+    }
+
     [Fact]
     public void AnswersEachRequestWithItsIdAndClosesOnRequest()
     {
-        var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "voice-tts"), Directory.CreateTempSubdirectory().FullName)
-        {
-            RedirectStandardInput = true, RedirectStandardOutput = true
-        };
-        using var worker = Process.Start(start)!;
+        using var worker = Start(OfflineRuntime.English, OfflineRuntime.Russian);
         Assert.Equal("{\"type\":\"ready\"}", worker.StandardOutput.ReadLine());
         worker.StandardInput.WriteLine("{\"id\":\"1\",\"text\":\"Hello there\",\"language\":\"en-us\",\"speaker\":3,\"speed\":1.0}");
         worker.StandardInput.WriteLine("{\"id\":\"2\",\"text\":\"Добрый день\",\"language\":\"ru\",\"speaker\":0,\"speed\":1.2}");
@@ -37,6 +42,21 @@ public class VoiceWorkerTests
         {
             Assert.Equal("3", error.RootElement.GetProperty("id").GetString());
             Assert.Equal("error", error.RootElement.GetProperty("type").GetString());
+        }
+        worker.StandardInput.WriteLine("{\"type\":\"close\"}");
+        Assert.True(worker.WaitForExit(10000));
+    }
+
+    [Fact]
+    public void FailedModelLoadDoesNotBreakTheLanguageLoadedBefore()
+    {
+        using var worker = Start(OfflineRuntime.English);
+        Assert.Equal("{\"type\":\"ready\"}", worker.StandardOutput.ReadLine());
+        foreach (var (language, type) in new[] { ("en-us", "result"), ("es", "error"), ("en-us", "result") })
+        {
+            worker.StandardInput.WriteLine($"{{\"id\":\"1\",\"text\":\"Hello\",\"language\":\"{language}\",\"speaker\":0,\"speed\":1.0}}");
+            using var answer = JsonDocument.Parse(worker.StandardOutput.ReadLine()!);
+            Assert.Equal(type, answer.RootElement.GetProperty("type").GetString());
         }
         worker.StandardInput.WriteLine("{\"type\":\"close\"}");
         Assert.True(worker.WaitForExit(10000));

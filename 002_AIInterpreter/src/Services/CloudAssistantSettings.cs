@@ -31,6 +31,7 @@ public sealed record CloudAssistantSettings(
   var b = u.AbsoluteUri.TrimEnd('/');
   return new Uri(b.EndsWith("/chat/completions", StringComparison.OrdinalIgnoreCase) ? b : b + "/chat/completions");
  }
+ [System.Text.Json.Serialization.JsonIgnore]
  public bool IsDeepSeek => CompletionUri().Host.Equals("api.deepseek.com", StringComparison.OrdinalIgnoreCase);
  public void Validate(string key)
  {

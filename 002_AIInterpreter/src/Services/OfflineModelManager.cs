@@ -41,8 +41,10 @@ public static class OfflineModelManager
   // Reading must begin after Start, and both streams are drained so a full pipe cannot stall the
   // script.
   process.BeginOutputReadLine(); process.BeginErrorReadLine();
-  // Cancellation only ends the wait with an exception, and the exit-code check is then skipped.
-  await process.WaitForExitAsync(cancellationToken);
+  // Cancellation kills the script and what it started, ends the wait with an exception, and the
+  // exit-code check is then skipped.
+  try { await process.WaitForExitAsync(cancellationToken); }
+  catch (OperationCanceledException) { process.Kill(true); throw; }
   if (process.ExitCode != 0) throw new InvalidOperationException("离线模型安装失败，请检查网络连接后重试。");
  }
 }
