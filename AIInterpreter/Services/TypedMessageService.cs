@@ -1,6 +1,6 @@
 /*
  * Prepares and plays typed replies. The Chinese text is translated by the offline runtime, the
- * translation is spoken by the voice worker from 001_part, and the WAV is played on one chosen
+ * translation is spoken by the voice worker (voice-tts), and the WAV is played on one chosen
  * device. One voice worker process is kept while the app runs: requests carry ids and each answer
  * completes the request with the same id. One translation engine is kept for the language last
  * asked for; a cancelled or failed translation drops it, so a late answer can't reach the next
