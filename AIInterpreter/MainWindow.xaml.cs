@@ -78,7 +78,7 @@ public partial class MainWindow : Window
     /// Ticks counted by the timer: consecutive seconds with platform audio detected, and seconds
     /// since the last device poll.
     /// </summary>
-    private int _wechatActiveTicks, _devicePollTicks;
+    private int _platformActiveTicks, _devicePollTicks;
     /// <summary>
     /// Snapshot last applied to the lists; its Signature is compared to detect device changes.
     /// </summary>
@@ -580,8 +580,8 @@ public partial class MainWindow : Window
                 .ConfigureAwait(true);
             // Two consecutive active ticks are needed: active, active gives 1, 2 and a start;
             // active, silent, active gives 1, 0, 1 and waits.
-            _wechatActiveTicks = active ? _wechatActiveTicks + 1 : 0;
-            if (_wechatActiveTicks >= 2)
+            _platformActiveTicks = active ? _platformActiveTicks + 1 : 0;
+            if (_platformActiveTicks >= 2)
             {
                 StartButton.IsEnabled = false;
                 await StartAsync();
@@ -730,7 +730,7 @@ public partial class MainWindow : Window
         if (_loading) return;
         // The active-tick count is reset so that audio seen for the old platform does not count
         // toward auto-start for the new one.
-        _wechatActiveTicks = 0;
+        _platformActiveTicks = 0;
         UpdatePlatform();
         SavePreferences();
     }
@@ -968,8 +968,7 @@ public partial class MainWindow : Window
                 FollowSystemOutput.IsChecked == true), AudioSourceKind.Loopback);
             // The send channel keeps its previous ID, or else the first output whose name marks it
             // as a virtual cable. It never follows the system default.
-            var callOutputAutomaticId = callOutputId ?? outputs.FirstOrDefault(x => AudioRouting.IsVirtualCable(x.Name))?.Device.ID;
-            var callOutputResolvedId = callOutputAutomaticId;
+            var callOutputResolvedId = callOutputId ?? outputs.FirstOrDefault(x => AudioRouting.IsVirtualCable(x.Name))?.Device.ID;
             SelectDevice(CallMicOutputBox, callOutputResolvedId, null);
             // Remembered IDs take the new selection, or keep the old ID when that device is
             // absent, so an unplugged device is picked again when it returns.

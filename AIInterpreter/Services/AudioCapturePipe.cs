@@ -50,7 +50,7 @@ public sealed class AudioCapturePipe : IDisposable
         int read;
         while ((read = _pcm.Read(block, 0, block.Length)) > 0)
         {
-            var pcm = block.AsMemory(0, read).ToArray();
+            var pcm = block[..read];
             // The level is the block's root mean square, 1 being full scale.
             double sum = 0;
             for (var i = 0; i + 1 < pcm.Length; i += 2)
