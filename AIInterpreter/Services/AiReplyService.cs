@@ -103,9 +103,9 @@ public static class AiReplyService
                 // A 3xx status can arrive here only because automatic redirects are off.
                 string message = (int)response.StatusCode is >= 300 and < 400 ? "接口要求重定向，已停止以保护密钥和对话；请填写服务商的最终 HTTPS 接口。" :
                     response.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden ? "密钥无效或没有访问权限，请检查 API 密钥和模型权限。" :
-                    (int)response.StatusCode == 402 ? "云端账户余额不足，请到服务商平台查看。" :
+                    response.StatusCode == System.Net.HttpStatusCode.PaymentRequired ? "云端账户余额不足，请到服务商平台查看。" :
                     response.StatusCode == System.Net.HttpStatusCode.TooManyRequests ? "云端请求过多或额度不足，请稍后手动重试；不会自动重试扣费。" :
-                    response.StatusCode is System.Net.HttpStatusCode.BadRequest or System.Net.HttpStatusCode.NotFound or (System.Net.HttpStatusCode)422 ? "接口地址、模型名称或格式不兼容；请检查配置，兼容接口可尝试关闭 JSON 模式。" :
+                    response.StatusCode is System.Net.HttpStatusCode.BadRequest or System.Net.HttpStatusCode.NotFound or System.Net.HttpStatusCode.UnprocessableEntity ? "接口地址、模型名称或格式不兼容；请检查配置，兼容接口可尝试关闭 JSON 模式。" :
                     $"云端服务暂不可用（{(int)response.StatusCode}），可稍后手动重试。";
                 throw new InvalidOperationException(message);
             }
@@ -121,7 +121,7 @@ public static class AiReplyService
     {
         try
         {
-            using var http = JsonDocument.Parse(body); var root = http.RootElement;
+            using var envelope = JsonDocument.Parse(body); var root = envelope.RootElement;
             var choice = root.GetProperty("choices")[0];
             // Any finish_reason other than "stop", such as a length cut-off, counts as a truncated
             // answer.
@@ -146,9 +146,9 @@ public static class AiReplyService
         if (content.StartsWith("```")) content = Regex.Replace(content, @"^```(?:json)?\s*|\s*```$", "", RegexOptions.IgnoreCase).Trim();
         using var doc = JsonDocument.Parse(content); var root = doc.RootElement;
         var analysis = Read(root, "analysis", 500);
-        var consistency = Read(root, "checks", 500);
+        var checks = Read(root, "checks", 500);
         // Both analysis and checks must contain at least one CJK ideograph.
-        if (!Regex.IsMatch(analysis, @"[\u4e00-\u9fff]") || !Regex.IsMatch(consistency, @"[\u4e00-\u9fff]")) throw new JsonException("Expected Chinese analysis");
+        if (!Regex.IsMatch(analysis, @"[\u4e00-\u9fff]") || !Regex.IsMatch(checks, @"[\u4e00-\u9fff]")) throw new JsonException("Expected Chinese analysis");
         if (!root.TryGetProperty("replies", out var replies) || replies.ValueKind != JsonValueKind.Array) throw new JsonException("Expected replies");
         var items = replies.EnumerateArray().ToArray();
         // Exactly two suggestions are accepted. One or three fail the whole response.
@@ -156,7 +156,7 @@ public static class AiReplyService
         var suggestions = items.Select(x => new ReplySuggestion { Title = Read(x, "title", 40), Chinese = Read(x, "chinese", 500), English = Read(x, "english", 1000) }).ToArray();
         foreach (var suggestion in suggestions)
             if (!Regex.IsMatch(suggestion.Chinese, @"[\u4e00-\u9fff]") || !Regex.IsMatch(suggestion.English, language == "ru" ? @"[\u0400-\u04ff]" : @"[A-Za-z]") || Regex.IsMatch(suggestion.English, @"[\u4e00-\u9fff]") || suggestion.English.Contains("<think>", StringComparison.OrdinalIgnoreCase)) throw new JsonException("Incomplete bilingual suggestion");
-        return new ReplyAnalysis(analysis, suggestions) { Checks = consistency };
+        return new ReplyAnalysis(analysis, suggestions) { Checks = checks };
     }
     private static string Read(JsonElement root, string key, int max)
     {

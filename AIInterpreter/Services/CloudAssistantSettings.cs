@@ -25,11 +25,11 @@ public sealed record CloudAssistantSettings(
  {
   // Refuses relative or non-HTTPS addresses, and any address carrying user info, a query or a
   // fragment, so nothing secret or extra travels in the URL.
-  if (!Uri.TryCreate(Endpoint.Trim(), UriKind.Absolute, out var u) ||
-      u.Scheme != Uri.UriSchemeHttps || !string.IsNullOrEmpty(u.UserInfo) || !string.IsNullOrEmpty(u.Query) || !string.IsNullOrEmpty(u.Fragment))
+  if (!Uri.TryCreate(Endpoint.Trim(), UriKind.Absolute, out var uri) ||
+      uri.Scheme != Uri.UriSchemeHttps || !string.IsNullOrEmpty(uri.UserInfo) || !string.IsNullOrEmpty(uri.Query) || !string.IsNullOrEmpty(uri.Fragment))
    throw new InvalidOperationException("接口地址必须为 HTTPS，且不能包含密钥、查询参数或账号信息。");
-  var b = u.AbsoluteUri.TrimEnd('/');
-  return new Uri(b.EndsWith("/chat/completions", StringComparison.OrdinalIgnoreCase) ? b : b + "/chat/completions");
+  var address = uri.AbsoluteUri.TrimEnd('/');
+  return new Uri(address.EndsWith("/chat/completions", StringComparison.OrdinalIgnoreCase) ? address : address + "/chat/completions");
  }
  [System.Text.Json.Serialization.JsonIgnore]
  public bool IsDeepSeek => CompletionUri().Host.Equals("api.deepseek.com", StringComparison.OrdinalIgnoreCase);

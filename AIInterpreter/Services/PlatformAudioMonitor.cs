@@ -67,18 +67,18 @@ public static class PlatformAudioMonitor
     /// <summary>
     /// True when the app has any playback session, meaning it is currently producing sound.
     /// </summary>
-    public static bool IsAudioActive(CallPlatform p) => ReadSessions(p).Any(s => !s.IsCapture);
+    public static bool IsAudioActive(CallPlatform platform) => ReadSessions(platform).Any(s => !s.IsCapture);
 
     // Truthfully describes the local device configuration; it cannot prove the remote person heard it.
-    public static string Describe(CallPlatform p, IReadOnlyList<Session> sessions, string listening)
+    public static string Describe(CallPlatform platform, IReadOnlyList<Session> sessions, string listening)
     {
-        if (sessions.Count == 0) return $"暂未检测到 {p.Name} 音频。请打开 Windows 桌面版并接通通话 / 加入电脑音频后再检查。网页版本请手动设置浏览器输入。";
+        if (sessions.Count == 0) return $"暂未检测到 {platform.Name} 音频。请打开 Windows 桌面版并接通通话 / 加入电脑音频后再检查。网页版本请手动设置浏览器输入。";
         var captures = sessions.Where(s => s.IsCapture).ToArray();
         // Sending counts as connected only when some unmuted capture session uses a device whose
         // name contains "CABLE Output".
         var toRemote = captures.Any(s => s.DeviceName.Contains("CABLE Output", StringComparison.OrdinalIgnoreCase) && !s.Muted);
         return
-            $"{p.Name} 输入：" + (captures.Length == 0 ? "未检测到麦克风。" : string.Join("、", captures.Select(s => s.DeviceName + (s.Muted ? "（已静音）" : ""))) + "。") +
+            $"{platform.Name} 输入：" + (captures.Length == 0 ? "未检测到麦克风。" : string.Join("、", captures.Select(s => s.DeviceName + (s.Muted ? "（已静音）" : ""))) + "。") +
             (toRemote ? "已接入英文通道。" : "发送需使用 CABLE Output，且通话未静音。") +
             (sessions.Any(s => !s.IsCapture && s.DeviceId == listening && !s.Muted) ? "字幕监听设备匹配。" : "请检查通话扬声器与字幕耳机是否相同。") +
             "不代表已确认远端收听。";
